@@ -20,7 +20,6 @@ namespace Telerik.Windows.Documents.Fixed.FormatProviders
 {
     public enum ReadingMode
     {
-        AllAtOnce,
         OnDemand
     }
 }
