@@ -134,19 +134,20 @@ namespace MelneLia
         private static void runUwpIntegration()
         {
             _storageFolder = ApplicationData.Current.LocalCacheFolder;
-            var options = GetPrintTask();
-
-            // Forced so the queued file is removed from the cache even when printing fails.
-            options.DeleteFile = true;
-
-            // Relative names in the job are taken relative to the local cache folder.
-            if (!Path.IsPathRooted(options.Filename))
-            {
-                options.Filename = Path.Combine(_storageFolder.Path, options.Filename);
-            }
 
             try
             {
+                var options = GetPrintTask();
+
+                // Forced so the queued file is removed from the cache even when printing fails.
+                options.DeleteFile = true;
+
+                // Relative names in the job are taken relative to the local cache folder.
+                if (!Path.IsPathRooted(options.Filename))
+                {
+                    options.Filename = Path.Combine(_storageFolder.Path, options.Filename);
+                }
+
                 Run(options);
                 WritePrintTaskResult();
             }

@@ -50,6 +50,9 @@ printf 'receipt' > cache/receipt.bin
 mono "$exe"
 expect "print reads and removes the job and writes a result" "$(ls cache)" "print-task.result
 receipt.bin"
+setup
+mono "$exe" 2>/dev/null
+expect "print without a job writes a failure result" "$(head -1 cache/print-task.result)" "1"
 
 setup client
 cp /bin/sleep sllauncher
