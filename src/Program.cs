@@ -8,7 +8,6 @@ using System.Text;
 using Newtonsoft.Json;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf;
-using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf.Export;
 using Telerik.Windows.Documents.Fixed.FormatProviders.Pdf.Import;
 using Windows.Storage;
 

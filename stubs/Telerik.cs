@@ -32,14 +32,6 @@ namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf.Import
     }
 }
 
-namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf.Export
-{
-    // Only here so that the namespace the program names exists.
-    public class PdfExportSettings
-    {
-    }
-}
-
 namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf
 {
     public class PdfFormatProvider
