@@ -60,10 +60,10 @@ namespace MelneLia
                 try { _storageFolder = ApplicationData.Current.LocalCacheFolder; } catch { }
 
                 var output = new List<string>();
-                var migrationManger = new MigrationManger();
+                var migrationManager = new MigrationManager();
 
                 // The output list stays empty here, so only the status line is written.
-                WriteMigrationTaskResult(migrationManger.UnininstallSlApplication(), null, output.ToArray());
+                WriteMigrationTaskResult(migrationManager.UninstallSlApplication(), null, output.ToArray());
             }
             catch (Exception ex)
             {
@@ -78,14 +78,14 @@ namespace MelneLia
             {
                 try { _storageFolder = ApplicationData.Current.LocalCacheFolder; } catch { }
                 var output = new List<string>();
-                var migrationManger = new MigrationManger();
+                var migrationManager = new MigrationManager();
 
                 // The old program must be closed first, since its isolated storage is read below.
-                if (migrationManger.IsSilverlightAllavikIsRunning()) throw new ApplicationException("Molimo ugasite stari ALLAVIK.HR program prije nastavka postupka nadogradnje.");
+                if (migrationManager.IsSilverlightAllavikRunning()) throw new ApplicationException("Molimo ugasite stari ALLAVIK.HR program prije nastavka postupka nadogradnje.");
 
-                var slLaunch = migrationManger.GetSlLauncherExecutable();
-                var installOrigin = migrationManger.GetClientInstallationOrigin();
-                var registration = migrationManger.GetClientRegistration();
+                var slLaunch = migrationManager.GetSlLauncherExecutable();
+                var installOrigin = migrationManager.GetClientInstallationOrigin();
+                var registration = migrationManager.GetClientRegistration();
 
                 if (slLaunch == null || installOrigin == null || registration == null || string.IsNullOrEmpty(registration.RegistrationKey))
                     throw new ApplicationException("Nadogradnja nije moguća. Valjana instalacija stare aplikacije nije pronađena.");
@@ -94,10 +94,10 @@ namespace MelneLia
                 // "1|{json}".
                 var json = JsonConvert.SerializeObject(registration);
 
-                if (migrationManger.HasUnsyncedInvoices())
+                if (migrationManager.HasUnsyncedInvoices())
                     output.Add("Blagajna na staroj aplikaciji ima nesinkronizirane račune." + Environment.NewLine + "VAŽNO: nesinkronizirani računi NEĆE biti preneseni na ovu aplikaciju!");
 
-                if (migrationManger.IsTerminalNotClosed())
+                if (migrationManager.IsTerminalNotClosed())
                     output.Add("Zatvaranje blagajne na staroj aplikaciji nije obavljeno.");
 
                 WriteMigrationTaskResult(true, json, output.ToArray());
@@ -115,10 +115,10 @@ namespace MelneLia
             try
             {
                 try { _storageFolder = ApplicationData.Current.LocalCacheFolder; } catch { }
-                var migrationManger = new MigrationManger();
+                var migrationManager = new MigrationManager();
                 var output = new List<string>();
 
-                WriteMigrationTaskResult(migrationManger.GetClientInstallationOrigin() != null, null, output.ToArray());
+                WriteMigrationTaskResult(migrationManager.GetClientInstallationOrigin() != null, null, output.ToArray());
             }
             catch (Exception ex)
             {
@@ -264,9 +264,9 @@ namespace MelneLia
         {
             using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
-                var cnt = new byte[4];
-                fs.Read(cnt, 0, cnt.Length);
-                return Encoding.ASCII.GetString(cnt).Equals("%PDF", StringComparison.Ordinal);
+                var header = new byte[4];
+                fs.Read(header, 0, header.Length);
+                return Encoding.ASCII.GetString(header).Equals("%PDF", StringComparison.Ordinal);
 
             }
         }

@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 
 namespace MelneLia
 {
-    public class MigrationManger
+    public class MigrationManager
     {
         /// <summary>
         /// Only the production domain is ever assigned in the shown code.
@@ -21,7 +21,7 @@ namespace MelneLia
 
         private string _installDomain = productionInstallDomain;
 
-        public MigrationManger()
+        public MigrationManager()
         {
             _installDomain = productionInstallDomain;
         }
@@ -29,7 +29,7 @@ namespace MelneLia
         /// <summary>
         /// True while any sllauncher process runs, whichever out-of-browser app it hosts.
         /// </summary>
-        public bool IsSilverlightAllavikIsRunning()
+        public bool IsSilverlightAllavikRunning()
         {
             return Process.GetProcessesByName("sllauncher").Any();
         }
@@ -203,7 +203,7 @@ namespace MelneLia
         /// Success needs the launcher to exit within 5 seconds with code 0 and the install folder
         /// to be gone afterwards.
         /// </summary>
-        public bool UnininstallSlApplication()
+        public bool UninstallSlApplication()
         {
             try
             {
