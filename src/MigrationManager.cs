@@ -14,7 +14,7 @@ namespace MelneLia
     public class MigrationManager
     {
         /// <summary>
-        /// Only the production domain is ever assigned in the shown code.
+        /// Only the production domain is ever assigned.
         /// </summary>
         private const string testInstallDomain = "testregister.vendor.example";
         private const string productionInstallDomain = "register.vendor.example";
@@ -111,15 +111,13 @@ namespace MelneLia
 
                 dynamic settings = JsonConvert.DeserializeObject<ExpandoObject>(File.ReadAllText(Path.Combine(storagePath, "Inc.Blagajna.Web.Client.Library.Settings.json"), Encoding.UTF8), new ExpandoObjectConverter());
 
-                var registration = new Registration
+                return new Registration
                 {
                     RegistrationKey = registrationKey,
                     CompanyID = (int)settings.Company.ID,
                     LocationID = (int)settings.Location.ID,
                     TerminalID = (int)settings.Terminal.ID
                 };
-
-                return registration;
             }
             catch { }
 

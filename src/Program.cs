@@ -59,11 +59,10 @@ namespace MelneLia
                 // falls back to the working folder.
                 try { _storageFolder = ApplicationData.Current.LocalCacheFolder; } catch { }
 
-                var output = new List<string>();
                 var migrationManager = new MigrationManager();
 
-                // The output list stays empty here, so only the status line is written.
-                WriteMigrationTaskResult(migrationManager.UninstallSlApplication(), null, output.ToArray());
+                // No output lines are given here, so only the status line is written.
+                WriteMigrationTaskResult(migrationManager.UninstallSlApplication(), null);
             }
             catch (Exception ex)
             {
@@ -116,9 +115,8 @@ namespace MelneLia
             {
                 try { _storageFolder = ApplicationData.Current.LocalCacheFolder; } catch { }
                 var migrationManager = new MigrationManager();
-                var output = new List<string>();
 
-                WriteMigrationTaskResult(migrationManager.GetClientInstallationOrigin() != null, null, output.ToArray());
+                WriteMigrationTaskResult(migrationManager.GetClientInstallationOrigin() != null, null);
             }
             catch (Exception ex)
             {
@@ -248,8 +246,7 @@ namespace MelneLia
             }
             finally
             {
-                // Runs also when the file is missing only if the check above passed, since that
-                // check is outside the try.
+                // Runs whether printing succeeded or failed, once the file is known to exist.
                 if (options.DeleteFile)
                 {
                     try { File.Delete(options.Filename); } catch { }
